@@ -1,0 +1,10 @@
+namespace Alnotor.Core
+{
+    /// <summary>
+    /// Приложение
+    /// </summary>
+    public interface IApplicationBase
+    {
+        string AppName { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Alnotor.Core
+{
+    /// <summary>
+    /// Настройки приложения
+    /// </summary>
+    public interface IConfigBase
+    {
+    }
+}

@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Threading;
+using Alnotor.Core;
+using Xunit;
+
+namespace Backend.Tests.System
+{
+    public class TestSettings : ConfigBase<TestSettings>
+    {
+        public static string Folder;
+
+        public override string AppName => "BackendTests";
+
+        public override string Path => global::System.IO.Path.Combine(Folder, SettingsFileName + ".json");
+
+        public string Name { get; set; } = "default";
+
+        public int Port { get; set; } = 10101;
+    }
+
+    public class ConfigBaseTests : IDisposable
+    {
+        readonly string _folder = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N"));
+        string File => Path.Combine(_folder, "TestSettings.json");
+
+        public ConfigBaseTests()
+        {
+            TestSettings.Folder = _folder;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        static TestSettings Load()
+        {
+            var settings = new TestSettings();
+            settings.Init();
+            return settings;
+        }
+
+        [Fact]
+        public void WritesDefaultsWhenNoFileExists()
+        {
+            var settings = Load();
+
+            Assert.Equal("default", settings.Name);
+            Assert.Contains("\"Port\": 10101", global::System.IO.File.ReadAllText(File));
+            Assert.DoesNotContain("AppName", global::System.IO.File.ReadAllText(File));
+        }
+
+        [Fact]
+        public void LoadsSavedFile()
+        {
+            var saved = Load();
+            saved.Name = "saved";
+            saved.Port = 8080;
+            saved.Save();
+
+            var settings = Load();
+
+            Assert.Equal("saved", settings.Name);
+            Assert.Equal(8080, settings.Port);
+        }
+
+        [Fact]
+        public void ReloadsWhenFileChangesOnDisk()
+        {
+            var settings = Load();
+            var reloaded = new ManualResetEventSlim();
+            settings.Reloaded += (s, e) => reloaded.Set();
+            settings.AutoReload = true;
+
+            global::System.IO.File.WriteAllText(File, "{\"Name\":\"changed\",\"Port\":9090}");
+            global::System.IO.File.SetLastWriteTimeUtc(File, DateTime.UtcNow.AddMinutes(1));
+
+            Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
+            settings.AutoReload = false;
+            Assert.Equal("changed", settings.Name);
+            Assert.Equal(9090, settings.Port);
+        }
+
+        [Fact]
+        public void KeepsBackupOfFileThatDoesNotParse()
+        {
+            Directory.CreateDirectory(_folder);
+            global::System.IO.File.WriteAllText(File, "{ not json");
+
+            var settings = Load();
+
+            Assert.Equal("default", settings.Name);
+            Assert.Equal("{ not json", global::System.IO.File.ReadAllText(Path.Combine(_folder, "TestSettings.bak")));
+            Assert.Contains("\"Name\": \"default\"", global::System.IO.File.ReadAllText(File));
+        }
+    }
+}
