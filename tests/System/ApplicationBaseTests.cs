@@ -3,7 +3,7 @@ using System.IO;
 using Alnotor.Core;
 using Xunit;
 
-namespace Backend.Tests.System
+namespace Backend.Tests.Core
 {
     public class TestApplication : ApplicationBase<TestApplication>
     {

@@ -4,7 +4,7 @@ using System.Threading;
 using Alnotor.Core;
 using Xunit;
 
-namespace Backend.Tests.System
+namespace Backend.Tests.Core
 {
     public class TestSettings : ConfigBase<TestSettings>
     {
@@ -12,7 +12,7 @@ namespace Backend.Tests.System
 
         public override string AppName => "BackendTests";
 
-        public override string Path => global::System.IO.Path.Combine(Folder, SettingsFileName + ".json");
+        public override string Path => System.IO.Path.Combine(Folder, SettingsFileName + ".json");
 
         public string Name { get; set; } = "default";
 
@@ -22,7 +22,7 @@ namespace Backend.Tests.System
     public class ConfigBaseTests : IDisposable
     {
         readonly string _folder = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N"));
-        string File => Path.Combine(_folder, "TestSettings.json");
+        string SettingsFile => Path.Combine(_folder, "TestSettings.json");
 
         public ConfigBaseTests()
         {
@@ -47,8 +47,8 @@ namespace Backend.Tests.System
             var settings = Load();
 
             Assert.Equal("default", settings.Name);
-            Assert.Contains("\"Port\": 10101", global::System.IO.File.ReadAllText(File));
-            Assert.DoesNotContain("AppName", global::System.IO.File.ReadAllText(File));
+            Assert.Contains("\"Port\": 10101", File.ReadAllText(SettingsFile));
+            Assert.DoesNotContain("AppName", File.ReadAllText(SettingsFile));
         }
 
         [Fact]
@@ -73,8 +73,8 @@ namespace Backend.Tests.System
             settings.Reloaded += (s, e) => reloaded.Set();
             settings.AutoReload = true;
 
-            global::System.IO.File.WriteAllText(File, "{\"Name\":\"changed\",\"Port\":9090}");
-            global::System.IO.File.SetLastWriteTimeUtc(File, DateTime.UtcNow.AddMinutes(1));
+            File.WriteAllText(SettingsFile, "{\"Name\":\"changed\",\"Port\":9090}");
+            File.SetLastWriteTimeUtc(SettingsFile, DateTime.UtcNow.AddMinutes(1));
 
             Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
             settings.AutoReload = false;
@@ -86,13 +86,13 @@ namespace Backend.Tests.System
         public void KeepsBackupOfFileThatDoesNotParse()
         {
             Directory.CreateDirectory(_folder);
-            global::System.IO.File.WriteAllText(File, "{ not json");
+            File.WriteAllText(SettingsFile, "{ not json");
 
             var settings = Load();
 
             Assert.Equal("default", settings.Name);
-            Assert.Equal("{ not json", global::System.IO.File.ReadAllText(Path.Combine(_folder, "TestSettings.bak")));
-            Assert.Contains("\"Name\": \"default\"", global::System.IO.File.ReadAllText(File));
+            Assert.Equal("{ not json", File.ReadAllText(Path.Combine(_folder, "TestSettings.bak")));
+            Assert.Contains("\"Name\": \"default\"", File.ReadAllText(SettingsFile));
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using Xunit;
 
-namespace Backend.Tests.System
+namespace Backend.Tests.Core
 {
     public class HelperTests
     {

@@ -99,7 +99,7 @@ namespace Alnotor.Infrastructure.Statistics.Sender
             {
                 try
                 {
-                    if (storage.Open(false))
+                    if (storage.Open(true))
                     {
                         storage.StoreLocalVar(LAST_DATE_VAR, date.ToString(), true);
                     }
@@ -117,7 +117,7 @@ namespace Alnotor.Infrastructure.Statistics.Sender
                 return DateTime.Now;
             try
             {
-                if (storage.Open(false))
+                if (storage.Open(true))
                 {
                     var res = storage.GetLoacalVar(LAST_DATE_VAR);
                     if (res != null)
@@ -125,8 +125,9 @@ namespace Alnotor.Infrastructure.Statistics.Sender
                         DateTime dt;
                         if (DateTime.TryParse(res, out dt))
                             return dt;
-                        storage.StoreLocalVar(LAST_DATE_VAR, DateTime.Now.ToString(), false);
                     }
+                    else
+                        storage.StoreLocalVar(LAST_DATE_VAR, DateTime.Now.ToString(), false);
                 }
             }
             finally
