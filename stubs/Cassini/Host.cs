@@ -102,11 +102,14 @@ namespace Cassini
             return true;
         }
 
-        public void Stop()
+        /// <summary>
+        /// Закрывает приём запросов; домен выгружает Server.
+        /// </summary>
+        public AppDomain Stop()
         {
             _stopped = true;
             CloseListener();
-            HttpRuntime.UnloadAppDomain();
+            return AppDomain.CurrentDomain;
         }
 
         private void CloseListener()

@@ -63,7 +63,8 @@ namespace Cassini
                 _host = null;
                 _generation++;
             }
-            host?.Stop();
+            if (host != null)
+                AppDomain.Unload(host.Stop());
         }
 
         private Host CreateHost()

@@ -144,7 +144,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                     {
                         Thread.CurrentThread.IsBackground = true;
                         Thread.CurrentThread.Priority = ThreadPriority.Lowest;
-                        Thread.CurrentThread.Name = "Statistic Data Processor";
+                        if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "Statistic Data Processor";
 
                         if (OnBeforeProcess != null)
                         {

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Threading;
+using Alnotor.Hosting;
+using Alnotor.MobileSMARTS;
+using Cassini;
+using Mono.Unix;
+using Mono.Unix.Native;
+
+namespace Alnotor.MobileSMARTS.Server
+{
+    /// <summary>
+    /// Сервер Mobile SMARTS: web-сервер сервиса управления (ManagerService), который запускает серверы баз данных.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var settings = MainServerSettings.Current;
+            if (settings.IsCustomLoadParameters)
+                ThreadPool.SetMaxThreads(settings.MaxWorkerThreads, settings.MaxIOThreads);
+
+            var root = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            var version = typeof(Program).Assembly.GetName().Version.ToString();
+            var server = new Cassini.Server(settings.Name, version, new Settings(Settings.IsDebug)
+            {
+                PhysicalPath = Path.Combine(root, "ManagerService"),
+                VirtualPath = "/MobileSMARTS",
+                HttpPort = settings.HttpPort,
+                HttpsPort = settings.HttpsPort,
+                UseHttp = !settings.UseHttps,
+                UseHttps = settings.UseHttps,
+                WatchDogTimeout = settings.ConnectionWatchDogTimeout,
+            });
+            server.Start();
+
+            var client = new ManagerServiceWebClient(server.Protocol, "localhost", server.Port);
+            client.InitializeService("");
+            Console.WriteLine($"Сервер '{settings.Name}' запущен: {server.Protocol}://localhost:{server.Port}/MobileSMARTS/ManagerService.asmx");
+
+            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+            UnixSignal.WaitAny(signals);
+
+            client.DisposeService();
+            server.Stop();
+            Console.WriteLine($"Сервер '{settings.Name}' остановлен");
+            return 0;
+        }
+    }
+}
