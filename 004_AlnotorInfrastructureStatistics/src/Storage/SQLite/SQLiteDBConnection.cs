@@ -27,9 +27,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
 
         public void Init()
         {
-            var dir = Path.GetDirectoryName(Path.GetFullPath(_path));
-            if (!Directory.Exists(dir))
-                Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             using (var connection = new SqliteConnection(ConnectionString))
                 connection.Open();
         }
@@ -152,7 +150,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
                 Execute($"CREATE TABLE IF NOT EXISTS {Quote(table.Table)} ({Quote(id.FieldName)} {idType} PRIMARY KEY)", new List<object>());
                 table.AddColumn(id.FieldName, SQLiteTypeHelper.GetRealType(idType), true);
                 table.Exist = true;
-                columns = ReadColumns(table.Table);
+                columns[id.FieldName] = (idType, true);
             }
             foreach (var f in fields.Where(f => !columns.ContainsKey(f.Key)))
             {

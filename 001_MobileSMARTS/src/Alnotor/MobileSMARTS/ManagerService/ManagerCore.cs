@@ -65,7 +65,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
             var processor = new TimerEventProcessor(new SimpleEventCollector(), null);
             processor.OnBeforeProcess += (s, e) => PerformanceInfoEvent.Send();
             var address = MainServerSettings.Current.StatisticsAddress;
-            var dbPath = Path.Combine(FolderInfo.GetDataFolder(FolderInfo.LevelType.Common), MainServerSettings.Current.AppName, "Statistics.db");
+            var dbPath = Path.Combine(Path.GetDirectoryName(MainServerSettings.Current.Path), "Statistics.db");
             global::Alnotor.Infrastructure.Statistics.Statistic.Instance.Init(new PocoStatisticConfiguration(TargetStatisticType.Server)
             {
                 Storage = new DBStatisticStorage(new SQLiteDBConnection(dbPath)),
