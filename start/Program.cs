@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.ServiceProcess;
 using System.Threading;
 using Alnotor.Hosting;
 using Alnotor.MobileSMARTS;
@@ -12,9 +13,33 @@ namespace Alnotor.MobileSMARTS.Server
     /// <summary>
     /// Сервер Mobile SMARTS: web-сервер сервиса управления (ManagerService), который запускает серверы баз данных.
     /// </summary>
-    public static class Program
+    public class Program : ServiceBase
     {
+        Cassini.Server _server;
+        ManagerServiceWebClient _client;
+
+        public Program()
+        {
+            ServiceName = "Alnotor.MobileSMARTS.Server";
+        }
+
         public static int Main(string[] args)
+        {
+            var program = new Program();
+            if (MainServerSettings.Current.RunAsService)
+            {
+                Run(program);
+                return 0;
+            }
+
+            program.OnStart(args);
+            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+            UnixSignal.WaitAny(signals);
+            program.OnStop();
+            return 0;
+        }
+
+        protected override void OnStart(string[] args)
         {
             var settings = MainServerSettings.Current;
             if (settings.IsCustomLoadParameters)
@@ -33,18 +58,18 @@ namespace Alnotor.MobileSMARTS.Server
                 WatchDogTimeout = settings.ConnectionWatchDogTimeout,
             });
             server.Start();
+            _server = server;
 
-            var client = new ManagerServiceWebClient(server.Protocol, "localhost", server.Port);
-            client.InitializeService("");
+            _client = new ManagerServiceWebClient(server.Protocol, "localhost", server.Port);
+            _client.InitializeService("");
             Console.WriteLine($"Сервер '{settings.Name}' запущен: {server.Protocol}://localhost:{server.Port}/MobileSMARTS/ManagerService.asmx");
+        }
 
-            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
-            UnixSignal.WaitAny(signals);
-
-            client.DisposeService();
-            server.Stop();
-            Console.WriteLine($"Сервер '{settings.Name}' остановлен");
-            return 0;
+        protected override void OnStop()
+        {
+            _client.DisposeService();
+            _server.Stop();
+            Console.WriteLine($"Сервер '{MainServerSettings.Current.Name}' остановлен");
         }
     }
 }

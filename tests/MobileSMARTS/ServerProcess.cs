@@ -11,14 +11,16 @@ namespace Backend.Tests.MobileSMARTS
     /// <summary>
     /// The server as its start runs it (mono build/server/Alnotor.MobileSMARTS.Server.exe) on a port of its own,
     /// with the settings file of MainServerSettings; the file that was there before is put back at the end.
+    /// As a service (RunAsService) mono-service runs it: mono-service --no-daemon -l:[lock file] ...
     /// </summary>
     public class ServerProcess : IDisposable
     {
         public static readonly string ServerRoot = FindServerRoot();
         readonly string _backup;
         readonly Process _process;
+        readonly string _lockFile;
 
-        public ServerProcess()
+        public ServerProcess(bool asService = false)
         {
             var settings = MainServerSettings.Current;
             settings.AutoReload = false;
@@ -26,12 +28,16 @@ namespace Backend.Tests.MobileSMARTS
                 File.Copy(settings.Path, _backup = settings.Path + ".tests", true);
             settings.HttpPort = StatisticsFixture.FreePort();
             settings.AppInstances.Clear();
+            settings.RunAsService = asService;
             settings.Save();
+            var exe = Path.Combine(ServerRoot, "Alnotor.MobileSMARTS.Server.exe");
+            if (asService)
+                _lockFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lock");
 
             var started = new ManualResetEventSlim();
             _process = new Process
             {
-                StartInfo = new ProcessStartInfo("mono", Path.Combine(ServerRoot, "Alnotor.MobileSMARTS.Server.exe"))
+                StartInfo = new ProcessStartInfo(asService ? "mono-service" : "mono", asService ? $"--no-daemon -l:{_lockFile} {exe}" : exe)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
@@ -53,10 +59,11 @@ namespace Backend.Tests.MobileSMARTS
 
         public DateTime StartTime { get; } = DateTime.Now;
 
-        /// <summary>Ctrl+C, as a user stops it; true when it ended by itself.</summary>
+        /// <summary>Ctrl+C, as a user stops it, or SIGTERM to the service's pid in the lock file; true when it ended by itself.</summary>
         public bool Interrupt()
         {
-            Process.Start("kill", "-INT " + _process.Id).WaitForExit();
+            var signal = _lockFile == null ? "-INT " + _process.Id : "-TERM " + File.ReadAllText(_lockFile).Trim();
+            Process.Start("kill", signal).WaitForExit();
             return _process.WaitForExit(60000) && _process.ExitCode == 0;
         }
 
@@ -64,6 +71,8 @@ namespace Backend.Tests.MobileSMARTS
         {
             if (!_process.HasExited && !Interrupt())
                 _process.Kill();
+            if (_lockFile != null)
+                File.Delete(_lockFile);
             if (_backup != null)
                 File.Copy(_backup, MainServerSettings.Current.Path, true);
         }

@@ -5,12 +5,16 @@ namespace Backend.Tests.MobileSMARTS
 {
     public class StartTests
     {
-        [Fact]
-        public void CtrlCDisposesTheServiceAndStopsItsServers()
+        /// <summary>The console start stopped by Ctrl+C, and the service under mono-service (RunAsService) stopped by SIGTERM.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void StoppingDisposesTheServiceAndStopsItsServers(bool asService)
         {
             AppInstance instance;
-            using (var server = new ServerProcess())
+            using (var server = new ServerProcess(asService))
             {
+                server.Client.Ping();
                 instance = server.AddInstance(AppInstanceMode.SingleServer, true, true);
                 Assert.True(ServerProcess.Answers(instance, data: true));
                 Assert.True(ServerProcess.Answers(instance, data: false));

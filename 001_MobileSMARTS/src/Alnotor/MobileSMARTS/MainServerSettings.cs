@@ -24,7 +24,7 @@ namespace Alnotor.MobileSMARTS
 
         public string ExternalAddress { get; set; } = "";
 
-        public bool RunAsService { get; set; } = true;
+        public bool RunAsService { get; set; }
 
         /// <summary>
         /// 0 - параметры нагрузки по умолчанию, 1 - пользовательские.
