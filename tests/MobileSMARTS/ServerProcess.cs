@@ -20,7 +20,11 @@ namespace Backend.Tests.MobileSMARTS
         readonly Process _process;
         readonly string _lockFile;
 
-        public ServerProcess(bool asService = false)
+        public ServerProcess() : this(false)
+        {
+        }
+
+        internal ServerProcess(bool asService)
         {
             var settings = MainServerSettings.Current;
             settings.AutoReload = false;
