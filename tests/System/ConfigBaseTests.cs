@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Alnotor.Core;
 using Xunit;
 
@@ -17,6 +18,32 @@ namespace Backend.Tests.Core
         public string Name { get; set; } = "default";
 
         public int Port { get; set; } = 10101;
+    }
+
+    /// <summary>Settings whose first set of Name, while the file loads, waits a little.</summary>
+    public class SlowSettings : ConfigBase<SlowSettings>
+    {
+        public static string Folder;
+        public static readonly ManualResetEventSlim Loading = new ManualResetEventSlim();
+
+        public override string AppName => "BackendTests";
+
+        public override string Path => System.IO.Path.Combine(Folder, SettingsFileName + ".json");
+
+        string _name = "default";
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                _name = value;
+                if (!Loading.IsSet)
+                {
+                    Loading.Set();
+                    Thread.Sleep(300);
+                }
+            }
+        }
     }
 
     public class ConfigBaseTests : IDisposable
@@ -77,6 +104,8 @@ namespace Backend.Tests.Core
             File.SetLastWriteTimeUtc(SettingsFile, DateTime.UtcNow.AddMinutes(1));
 
             Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
+            Assert.True(settings.AutoReload);
+            Assert.Equal("Alnotor", settings.Company);
             settings.AutoReload = false;
             Assert.Equal("changed", settings.Name);
             Assert.Equal(9090, settings.Port);
@@ -93,6 +122,36 @@ namespace Backend.Tests.Core
             Assert.Equal("default", settings.Name);
             Assert.Equal("{ not json", File.ReadAllText(Path.Combine(_folder, "TestSettings.bak")));
             Assert.Contains("\"Name\": \"default\"", File.ReadAllText(SettingsFile));
+        }
+
+        [Fact]
+        public void KeepsFileThatCannotBeReadNow()
+        {
+            var saved = Load();
+            saved.Name = "saved";
+            saved.Save();
+
+            var settings = new TestSettings();
+            using (new FileStream(SettingsFile, FileMode.Open, FileAccess.Read, FileShare.Write))
+                settings.Init();
+
+            Assert.Equal("default", settings.Name);
+            Assert.Contains("\"Name\": \"saved\"", File.ReadAllText(SettingsFile));
+        }
+
+        [Fact]
+        public void InstanceIsSharedOnlyOnceLoaded()
+        {
+            Directory.CreateDirectory(_folder);
+            File.WriteAllText(Path.Combine(_folder, "SlowSettings.json"), "{\"Name\":\"saved\"}");
+            SlowSettings.Folder = _folder;
+
+            var first = Task.Run(() => SlowSettings.Instance);
+            Assert.True(SlowSettings.Loading.Wait(TimeSpan.FromSeconds(10)));
+            var name = SlowSettings.Instance.Name;
+            first.Result.AutoReload = false;
+
+            Assert.Equal("saved", name);
         }
     }
 }

@@ -36,9 +36,10 @@ namespace Alnotor.Core
                     {
                         if (_instance == null)
                         {
-                            _instance = new T();
-                            _instance.Init();
-                            _instance.AutoReload = true;
+                            var instance = new T();
+                            instance.Init();
+                            instance.AutoReload = true;
+                            _instance = instance;
                         }
                     }
                 }
@@ -178,6 +179,10 @@ namespace Alnotor.Core
                     }
                 }
             }
+            catch (IOException) when (File.Exists(Path)) //file is busy: keep it, the next tick reads it again
+            {
+                return;
+            }
             catch (Exception) //any kind of load exception
             {
                 if (File.Exists(Path))
@@ -213,7 +218,7 @@ namespace Alnotor.Core
                 return;
 
             //set read/write props to this
-            foreach (var pr in deserialized.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite).ToList())
+            foreach (var pr in deserialized.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite && !Attribute.IsDefined(p, typeof(JsonIgnoreAttribute))).ToList())
             {
                 var val = pr.GetValue(deserialized, null);
                 pr.SetValue(this, val, null);
@@ -232,7 +237,8 @@ namespace Alnotor.Core
                 }
                 finally
                 {
-                    _autoReloadTimer.Set(ReloadIntervalMs);
+                    if (AutoReload)
+                        _autoReloadTimer.Set(ReloadIntervalMs);
                 }
             }
         }
