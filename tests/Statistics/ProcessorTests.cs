@@ -28,8 +28,14 @@ namespace Backend.Tests.Statistics
         {
             public volatile bool CanProcess;
             public int GetTimerInterval() => 100;
-            public bool CanProcessData() => CanProcess;
-            public int GetMaxCapacity() => 3;
+            public bool CanProcessData()
+            {
+                if (!CanProcess)
+                    return false;
+                CanProcess = false;
+                return true;
+            }
+            public int GetMaxCapacity() => 5;
             public int GetMaxEventPerIteration() => 100;
         }
 
@@ -50,6 +56,13 @@ namespace Backend.Tests.Statistics
             Assert.False(Statistic.Instance.SendEvent(new BaseMaxValueEvent(1, "Users", "Load")));
         }
 
+        static SimpleEvent Logged(string name)
+        {
+            var data = new DictionaryData("Log", true) { Id = new IDField("Name", name) };
+            data.Add("Value", "logged");
+            return new SimpleEvent(data);
+        }
+
         [Fact]
         public void TimerProcessorMergesAggregateEventsAndCountsRejected()
         {
@@ -60,6 +73,8 @@ namespace Backend.Tests.Statistics
             Assert.True(Statistic.Instance.SendEvent(new BaseMaxValueEvent(5, "Users", "Load")));
             Assert.True(Statistic.Instance.SendEvent(new BaseMaxValueEvent(9, "Users", "Load")));
             Assert.True(Statistic.Instance.SendEvent(new BaseMaxValueEvent(7, "Users", "Load")));
+            Assert.True(Statistic.Instance.SendEvent(Logged("first")));
+            Assert.True(Statistic.Instance.SendEvent(Logged("second")));
             Assert.False(Statistic.Instance.SendEvent(new BaseMaxValueEvent(8, "Users", "Load")));
             Assert.Null(Row("Load", "Users"));
             regulator.CanProcess = true;
@@ -69,6 +84,9 @@ namespace Backend.Tests.Statistics
                 Thread.Sleep(100);
 
             Assert.Equal(9, Row("Load", "Users")["MaxValue"]);
+            Assert.Equal(7, Row("Load", "Users")["Value"]);
+            Assert.NotNull(Row("Log", "first"));
+            Assert.NotNull(Row("Log", "second"));
             Assert.Equal(1, Row("StatInfo", "RejectedEvent")["Value"]);
         }
     }

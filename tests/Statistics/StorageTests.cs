@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Alnotor.Infrastructure.Statistics.Storage;
+using Alnotor.Infrastructure.Statistics.Storage.SQLite;
 using Xunit;
 
 namespace Backend.Tests.Statistics
@@ -15,7 +16,7 @@ namespace Backend.Tests.Statistics
             storage.Close();
         }
 
-        static DictionaryData Data(string name, object value, bool replace)
+        static DictionaryData Data(object name, object value, bool replace)
         {
             var data = new DictionaryData("Table", replace) { Id = new IDField("Name", name) };
             data.Add("Value", value);
@@ -33,6 +34,11 @@ namespace Backend.Tests.Statistics
             Assert.Equal("replaced", Row("Table", "a")["Value"]);
             Assert.Equal("5", Row("Table", "b")["Value"]);
             Assert.Null(Row("Table", "c"));
+
+            var guid = Guid.NewGuid();
+            Store(Data(guid, "first", true));
+            Store(Data(guid, "second", true));
+            Assert.Equal("second", Row("Table", guid.ToString())["Value"]);
         }
 
         [Fact]
@@ -41,11 +47,15 @@ namespace Backend.Tests.Statistics
             var data = new DictionaryData("Typed", true) { Id = new IDField("Name", "x") };
             data.Add("Count", 3);
             data.Add("Ratio", 0.5);
+            data.Add("Price", 1.25m);
+            data.Add("Total", 7L);
             Store(data);
 
             var row = Row("Typed", "x");
             Assert.Equal(3, row["Count"]);
             Assert.Equal(0.5, row["Ratio"]);
+            Assert.Equal(1.25m, row["Price"]);
+            Assert.Equal(typeof(long), new SQLiteDBConnection(DbPath).GetTable("Typed").GetColumn("Total").DataType);
         }
 
         [Fact]

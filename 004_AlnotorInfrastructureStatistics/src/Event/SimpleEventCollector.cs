@@ -43,10 +43,13 @@ namespace Alnotor.Infrastructure.Statistics.Event
 
             if (!canAdd)
             {
-                _rejected++;
-                if (_rejected == int.MaxValue)
+                lock (_queue)
                 {
-                    _rejected = 0;
+                    _rejected++;
+                    if (_rejected == int.MaxValue)
+                    {
+                        _rejected = 0;
+                    }
                 }
 
                 return false;

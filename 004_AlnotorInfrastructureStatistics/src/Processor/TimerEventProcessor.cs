@@ -140,6 +140,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                 }
                 ThreadPool.QueueUserWorkItem(s =>
                 {
+                    var priority = Thread.CurrentThread.Priority;
                     try
                     {
                         Thread.CurrentThread.IsBackground = true;
@@ -229,6 +230,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                     }
                     finally
                     {
+                        Thread.CurrentThread.Priority = priority;
                         StartTimer();
                         _inProcess = false;
                     }
@@ -262,7 +264,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                         {
                             try
                             {
-                                var res = ((IAggregateEvent) evnt).Aggregate(aggregateEvent[asAggr.Name]);
+                                var res = aggregateEvent[asAggr.Name].Aggregate((IAggregateEvent) evnt);
                                 if (res == null)
                                 {
                                     aggregateEvent.Remove(asAggr.Name);
@@ -285,7 +287,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                 }
                 yield return evnt;
                 count++;
-                if (!_timeStarted || cancelation.Cancel)
+                if (!Enabled || cancelation.Cancel)
                     break;
             }
             foreach (var evnt in aggregateEvent)

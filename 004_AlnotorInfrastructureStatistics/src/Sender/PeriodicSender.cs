@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.IO.Compression;
 using Alnotor.Infrastructure.Statistics.Storage;
 using System.Net;
@@ -88,6 +89,7 @@ namespace Alnotor.Infrastructure.Statistics.Sender
             }
             catch (Exception)
             {
+                stream.Dispose();
                 return false;
             }
             return true;
@@ -101,7 +103,7 @@ namespace Alnotor.Infrastructure.Statistics.Sender
                 {
                     if (storage.Open(true))
                     {
-                        storage.StoreLocalVar(LAST_DATE_VAR, date.ToString(), true);
+                        storage.StoreLocalVar(LAST_DATE_VAR, date.ToString(CultureInfo.InvariantCulture), true);
                     }
                 }
                 finally
@@ -123,11 +125,11 @@ namespace Alnotor.Infrastructure.Statistics.Sender
                     if (res != null)
                     {
                         DateTime dt;
-                        if (DateTime.TryParse(res, out dt))
+                        if (DateTime.TryParse(res, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                             return dt;
                     }
                     else
-                        storage.StoreLocalVar(LAST_DATE_VAR, DateTime.Now.ToString(), false);
+                        storage.StoreLocalVar(LAST_DATE_VAR, DateTime.Now.ToString(CultureInfo.InvariantCulture), false);
                 }
             }
             finally

@@ -198,7 +198,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
             bool changeWeek = false;
             bool changeMonth = false;
             string dayStr = date.ToShortDateString();
-            int week = System.Threading.Thread.CurrentThread.CurrentCulture.Calendar.GetWeekOfYear(DateTime.Now, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            int week = System.Threading.Thread.CurrentThread.CurrentCulture.Calendar.GetWeekOfYear(date, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
             string weekStr = date.ToString("yyyy-W" + week);
             string monthStr = date.ToString("MM.yyyy");
             

@@ -105,11 +105,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                 {
                     return field;
                 }
-                if (field.Value is int && (int)field.Value == 0)
-                    field.Value = incrementCount++;
-
                 lock (this.Rows)
                 {
+                    if (field.Value is int && (int)field.Value == 0)
+                        field.Value = incrementCount++;
+
                     if (exist.HasValue)
                     {
                         if (exist.Value)

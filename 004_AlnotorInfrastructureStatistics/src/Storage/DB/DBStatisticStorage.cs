@@ -123,7 +123,8 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
             try
             {
                 var res = _dbConnection.Open(immediately);
-                Variables.SaveNewVariables();
+                if (res)
+                    Variables.SaveNewVariables();
                 return res;
             }
             catch

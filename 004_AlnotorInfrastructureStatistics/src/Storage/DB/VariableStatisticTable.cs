@@ -88,7 +88,8 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
                         {
                             if (field.Key == "Value")
                             {
-                                _cache.Add(fieldName, $"{field.Value}");
+                                lock (_cache)
+                                    _cache[fieldName] = $"{field.Value}";
                                 return $"{field.Value}";
                             }
                         }

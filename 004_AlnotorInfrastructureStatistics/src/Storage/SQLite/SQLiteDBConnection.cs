@@ -91,7 +91,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
                 if (id.Value is int && (int)id.Value == 0)
                     id.Value = Convert.ToInt32(Execute($"SELECT IFNULL(MAX({Quote(id.FieldName)}), 0) + 1 FROM {Quote(table.Table)}", new List<object>()));
 
-                var found = exist ?? Convert.ToInt64(Execute($"SELECT COUNT(*) FROM {Quote(table.Table)} WHERE {Quote(id.FieldName)} = @p0", new List<object> { id.Value })) > 0;
+                var found = exist ?? Convert.ToInt64(Execute($"SELECT COUNT(*) FROM {Quote(table.Table)} WHERE {Quote(id.FieldName)} = @p0", new List<object> { ToDbValue(id.Value) })) > 0;
                 var values = fields.Select(f => ToDbValue(f.Value)).ToList();
                 if (!found)
                 {

@@ -7,9 +7,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
             type = type?.ToUpper();
             if (type == "INT")
                 return typeof(int);
+            if (type == "INTEGER")
+                return typeof(long);
             if (type == "REAL")
                 return typeof(double);
-            if (type == "DECIMAL")
+            if (type != null && type.StartsWith("DECIMAL"))
                 return typeof(decimal);
             if (type == "DATETIME")
                 return typeof(System.DateTime);
