@@ -12,16 +12,17 @@ namespace Alnotor.Hosting
         {
             if (!settings.HasServerSettings)
                 return;
-            if (settings.LocalServerMode && settings.ServerSettings.DataService.Enabled)
-                SyncRule($"Mobile SMARTS {instance.Name} (данные)", settings.ServerSettings.DataService.Port);
-            if (settings.ServerMode && settings.ServerSettings.PrintService.Enabled)
-                SyncRule($"Mobile SMARTS {instance.Name} (печать)", settings.ServerSettings.PrintService.Port);
+            SyncRule($"Mobile SMARTS {instance.Name} (данные)", settings.ServerSettings.DataService.Port,
+                settings.LocalServerMode && settings.ServerSettings.DataService.Enabled);
+            SyncRule($"Mobile SMARTS {instance.Name} (печать)", settings.ServerSettings.PrintService.Port,
+                settings.ServerMode && settings.ServerSettings.PrintService.Enabled);
         }
 
-        private static void SyncRule(string name, uint port)
+        private static void SyncRule(string name, uint port, bool enabled)
         {
             Netsh($"advfirewall firewall delete rule name=\"{name}\"");
-            Netsh($"advfirewall firewall add rule name=\"{name}\" dir=in action=allow protocol=TCP localport={port}");
+            if (enabled)
+                Netsh($"advfirewall firewall add rule name=\"{name}\" dir=in action=allow protocol=TCP localport={port}");
         }
 
         private static void Netsh(string arguments)

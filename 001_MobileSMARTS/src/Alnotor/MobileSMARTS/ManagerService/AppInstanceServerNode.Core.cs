@@ -535,6 +535,10 @@ namespace Alnotor.MobileSMARTS.ManagerService
                         var client = new DataServiceWebClient(_dataServer.Protocol, "localhost", _dataServer.Port);
                         client.Timeout = _waitServiceRespondTimeout;
                         client.InitializeService(serial);
+
+                        var clientUpd = new UpdateServiceWebClient(_dataServer.Protocol, "localhost", _dataServer.Port);
+                        clientUpd.Timeout = _waitServiceRespondTimeout;
+                        clientUpd.InitializeService(serial);
                     }
                     catch (Exception)
                     {
@@ -542,10 +546,6 @@ namespace Alnotor.MobileSMARTS.ManagerService
                         throw;
                     }
                     
-
-                    var clientUpd = new UpdateServiceWebClient(_dataServer.Protocol, "localhost", _dataServer.Port);
-                    clientUpd.Timeout = _waitServiceRespondTimeout;
-                    clientUpd.InitializeService(serial);
 
                     _dataServerStarted = true;
 

@@ -205,7 +205,7 @@ namespace Alnotor.MobileSMARTS.ManagerService.Statistic
                     {
                         if (versionKeyName.StartsWith("v"))
                         {
-                            RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
+                            using RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
                             string version = (string) versionKey.GetValue("Version", "");
                             string sp = versionKey.GetValue("SP", "").ToString();
                             string install = versionKey.GetValue("Install", "").ToString();
@@ -219,7 +219,7 @@ namespace Alnotor.MobileSMARTS.ManagerService.Statistic
                                 //no direct info, try subkeys
                                 foreach (string subKeyName in versionKey.GetSubKeyNames())
                                 {
-                                    RegistryKey subKey = versionKey.OpenSubKey(subKeyName);
+                                    using RegistryKey subKey = versionKey.OpenSubKey(subKeyName);
                                     version = (string) subKey.GetValue("Version", "");
                                     if (version != "")
                                         sp = subKey.GetValue("SP", "").ToString();
