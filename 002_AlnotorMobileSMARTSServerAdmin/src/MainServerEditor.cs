@@ -131,7 +131,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                     _mainWnd.ServerSettings.HttpsPort, 
                     _mainWnd);
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(_mainWnd, ex.GetLastMessage(), _mainWnd.Title); }
         }
         #region Обработка выбора меняет возможность редактирования полей
 

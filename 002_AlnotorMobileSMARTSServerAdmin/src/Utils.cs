@@ -71,6 +71,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
 
             foreach (Process proc in processes)
             {
+                var found = false;
                 try
                 {
                     if (proc.MainModule == null)
@@ -82,11 +83,17 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                     if (string.IsNullOrEmpty(proc.MainModule.ModuleName)) continue;
                     if (proc.MainModule.ModuleName.IndexOf(currentFilename) >= 0)
                     {
+                        found = true;
                         return proc;
                     }
                 }
                 catch (Exception)
                 {
+                }
+                finally
+                {
+                    if (!found)
+                        proc.Dispose();
                 }
             }
 
