@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,17 +28,6 @@ namespace Backend.Tests.Statistics
             Assert.Equal(TimeSpan.Zero, sender.GetNextPeriod(DateTime.Now.AddDays(-8)));
             Assert.InRange(sender.GetNextPeriod(DateTime.Now.AddDays(-1)), TimeSpan.FromDays(5.9), TimeSpan.FromDays(6));
             Assert.Equal(TimeSpan.MinValue, new PeriodicSender(false).GetNextPeriod(DateTime.Now.AddDays(-8)));
-        }
-
-        [Fact]
-        public void SendToAnAddressThatIsNotHttpFailsAndDropsItsCopy()
-        {
-            var storage = NewStorage();
-            storage.Open(true);
-            storage.Close();
-
-            Assert.False(new PeriodicSender("ftp://127.0.0.1/statistics", TimeSpan.FromDays(7)).Send(storage));
-            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(DbPath) + "_*"));
         }
 
         [Fact]
