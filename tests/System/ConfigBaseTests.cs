@@ -23,12 +23,11 @@ namespace Backend.Tests.Core
     /// <summary>Settings whose first set of Name, while the file loads, waits a little.</summary>
     public class SlowSettings : ConfigBase<SlowSettings>
     {
-        public static string Folder;
         public static readonly ManualResetEventSlim Loading = new ManualResetEventSlim();
 
         public override string AppName => "BackendTests";
 
-        public override string Path => System.IO.Path.Combine(Folder, SettingsFileName + ".json");
+        public override string Path => System.IO.Path.Combine(TestSettings.Folder, SettingsFileName + ".json");
 
         string _name = "default";
         public string Name
@@ -144,7 +143,6 @@ namespace Backend.Tests.Core
         {
             Directory.CreateDirectory(_folder);
             File.WriteAllText(Path.Combine(_folder, "SlowSettings.json"), "{\"Name\":\"saved\"}");
-            SlowSettings.Folder = _folder;
 
             var first = Task.Run(() => SlowSettings.Instance);
             Assert.True(SlowSettings.Loading.Wait(TimeSpan.FromSeconds(10)));
