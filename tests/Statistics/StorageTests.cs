@@ -113,9 +113,9 @@ namespace Backend.Tests.Statistics
 
             var reopened = NewStorage();
             Assert.True(reopened.Open(true));
-            Assert.Equal("1", reopened.GetLoacalVar("Kept"));
-            Assert.Equal("later", reopened.GetLoacalVar("Saved"));
-            Assert.Null(reopened.GetLoacalVar("Missing"));
+            Assert.Equal("1", reopened.GetLocalVar("Kept"));
+            Assert.Equal("later", reopened.GetLocalVar("Saved"));
+            Assert.Null(reopened.GetLocalVar("Missing"));
             reopened.Close();
         }
 

@@ -13,7 +13,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
         public event EventHandler OnBeforeProcess;
         public event EventHandler OnAfterStart;
         private IStatisticConfiguration _configuration;
-        private bool _timeStarted;
+        private bool _timerStarted;
         private volatile bool _inProcess;
         private readonly object _lockObject = new object();
         private readonly IEventCollector _collector;
@@ -73,7 +73,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
             if (!Enabled || _collector == null)
                 return false;
             var res = _collector.AddEvent(evnt);
-            if (!_timeStarted && !_inProcess)
+            if (!_timerStarted && !_inProcess)
                 StartTimer();
             return res;
         }
@@ -99,13 +99,13 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                 var interval = GetNextTime();
                 lock (_lockObject)
                 {
-                    if (!_timeStarted && Enabled && interval >= 0)
+                    if (!_timerStarted && Enabled && interval >= 0)
                     {
                         if (_regulator != null && _collector != null)
                         {
                             _collector.MaxCapacity = _regulator.GetMaxCapacity();
                         }
-                        _timeStarted = _timer.Change(interval, -1);
+                        _timerStarted = _timer.Change(interval, -1);
                     }
                 }
             }
@@ -113,7 +113,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
             {
                 lock (_lockObject)
                 {
-                    _timeStarted = false;
+                    _timerStarted = false;
                 }
             }
         }
@@ -123,7 +123,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
             lock (_lockObject)
             {
                 _timer.Change(-1, -1);
-                _timeStarted = false;
+                _timerStarted = false;
             }
         }
 

@@ -121,7 +121,7 @@ namespace Alnotor.Infrastructure.Statistics.Sender
             {
                 if (storage.Open(true))
                 {
-                    var res = storage.GetLoacalVar(LAST_DATE_VAR);
+                    var res = storage.GetLocalVar(LAST_DATE_VAR);
                     if (res != null)
                     {
                         DateTime dt;

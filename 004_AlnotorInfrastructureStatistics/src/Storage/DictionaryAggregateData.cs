@@ -8,12 +8,12 @@ namespace Alnotor.Infrastructure.Statistics.Storage
         private Action<string, object> _act;
         private Action _onFinish;
 
-        public DictionaryAggregateData(string table, Action<string, object> aggreagte, Action onFinish = null)
+        public DictionaryAggregateData(string table, Action<string, object> aggregate, Action onFinish = null)
         {
             this.Table = table;
             this.Dictionary = new Dictionary<string, object>();
             this.Fields = this.Dictionary;
-            this._act = aggreagte;
+            this._act = aggregate;
             Replace = false;
             this._onFinish = onFinish;
         }

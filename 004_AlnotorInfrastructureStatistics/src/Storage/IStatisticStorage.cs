@@ -11,7 +11,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
 
         void StoreLocalVar(string fieldName, string obj, bool replace);
 
-        string GetLoacalVar(string fieldName);
+        string GetLocalVar(string fieldName);
 
         bool Open(bool immediately);
 

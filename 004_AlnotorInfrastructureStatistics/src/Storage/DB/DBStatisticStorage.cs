@@ -37,7 +37,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
                 Variables.AddVar(fieldName, obj, replace);
         }
 
-        public string GetLoacalVar(string fieldName)
+        public string GetLocalVar(string fieldName)
         {
             return _dbConnection == null ? null : Variables.GetVar(fieldName);
         }
@@ -59,7 +59,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
                     return;
 
                 var table = _dbConnection.GetTable(tableName);
-                IData findchar = null;
+                IData found = null;
                 var exists = false;
                 if (!data.Replace)
                 {
@@ -67,18 +67,18 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
                         id.Value != null &&
                         ((!(id.Value is int) || (id.Value is int && (int) id.Value > 0))))
                     {
-                        findchar = table.GetById(id);
+                        found = table.GetById(id);
                         exists = true;
                     }
 
-                    if (findchar != null && data is IAggregateData)
+                    if (found != null && data is IAggregateData)
                     {
                         try
                         {
-                            findchar = ((IAggregateData) data).Aggregate(findchar);
-                            findchar.Id = id;
-                            findchar.Replace = true;
-                            table.Add(findchar, true);
+                            found = ((IAggregateData) data).Aggregate(found);
+                            found.Id = id;
+                            found.Replace = true;
+                            table.Add(found, true);
                         }
                         catch
                         {
@@ -86,7 +86,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
                         return;
                     }
                 }
-                table.Add(data, !exists ? null : (bool?) (findchar != null));
+                table.Add(data, !exists ? null : (bool?) (found != null));
             }
             catch
             {

@@ -140,11 +140,11 @@ namespace Alnotor.MobileSMARTS.ManagerService.Statistic
             data.Id = new IDField("Name", "CPU");
             try
             {
-                using (var win32PHrocessor = new ManagementObjectSearcher("select * from Win32_Processor"))
+                using (var win32Processor = new ManagementObjectSearcher("select * from Win32_Processor"))
                 {
                     string result = "";
                     int i = 1;
-                    foreach (ManagementObject item in win32PHrocessor.Get())
+                    foreach (ManagementObject item in win32Processor.Get())
                     {
                         result += "CPU" + i++ + ": ";
                         result += item["Name"].ToString();
