@@ -65,16 +65,16 @@ namespace Alnotor.Infrastructure.Statistics.Storage
             return this;
         }
 
-        public static IAggregateData CreateIntMaxCounter(string tableName, string group,  int curentInt, int curentIntMax)
+        public static IAggregateData CreateIntMaxCounter(string tableName, string group,  int value, int maxValue)
         {
-            if (curentInt > curentIntMax)
-                curentIntMax = curentInt;
+            if (value > maxValue)
+                maxValue = value;
 
             DictionaryAggregateData res = null;
             bool remove = false;
             res = new DictionaryAggregateData(tableName, (k, v) =>
             {
-                if (k == "MaxValue" && v is int && ((int)v) >= curentIntMax)
+                if (k == "MaxValue" && v is int && ((int)v) >= maxValue)
                     remove = true;
             }, () =>
             {
@@ -85,19 +85,19 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                 }
             });
             res.Id = new IDField("Name", group);
-            res.Add("Value", curentInt);
+            res.Add("Value", value);
             var now = DateTime.Now;
             res.Add("ValueDate", now);
-            res.Add("MaxValue", curentIntMax);
+            res.Add("MaxValue", maxValue);
             res.Add("MaxValueDate", now);
             return res;
         }
 
-        public static IAggregateData CreateDoubleAVGCounter(string tableName, string group, double curentInt, double curentIntMax)
+        public static IAggregateData CreateDoubleAVGCounter(string tableName, string group, double value, double maxValue)
         {
 
-            if (curentInt > curentIntMax)
-                curentIntMax = curentInt;
+            if (value > maxValue)
+                maxValue = value;
 
             DictionaryAggregateData res = null;
             bool removeMax = false;
@@ -106,9 +106,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
             {
                 if (k == "MaxValue")
                 {
-                    double vd = Convert.ToDouble(v);
-                    double maxd = curentIntMax;
-                    if (vd - maxd >= 0)
+                    if (Convert.ToDouble(v) - maxValue >= 0)
                     {
                         removeMax = true;
                     }
@@ -125,26 +123,26 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                 }
                 if(prevAvg > 0)
                 {
-                    var val = Math.Round((prevAvg + curentInt) / 2, 2);
+                    var val = Math.Round((prevAvg + value) / 2, 2);
                     res.Add("AVG", val);
                 }
                 else
-                    res.Add("AVG", curentInt);
+                    res.Add("AVG", value);
             });
             res.Id = new IDField("Name", group);
-            res.Add("Value", curentInt);
+            res.Add("Value", value);
             var now = DateTime.Now;
             res.Add("ValueDate", now);
-            res.Add("MaxValue", curentIntMax);
+            res.Add("MaxValue", maxValue);
             res.Add("MaxValueDate", now);
             res.Add("AVG", 0);
             return res;
         }
 
-        public static IAggregateData CreateIntAVGCounter(string tableName, string group, int curentInt, int curentIntMax)
+        public static IAggregateData CreateIntAVGCounter(string tableName, string group, int value, int maxValue)
         {
-            if (curentInt > curentIntMax)
-                curentIntMax = curentInt;
+            if (value > maxValue)
+                maxValue = value;
 
             DictionaryAggregateData res = null;
             bool removeMax = false;
@@ -153,9 +151,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
             {
                 if (k == "MaxValue")
                 {
-                    var vd = Convert.ToInt32(v);
-                    var maxd = curentIntMax;
-                    if (vd - maxd >= 0)
+                    if (Convert.ToInt32(v) - maxValue >= 0)
                     {
                         removeMax = true;
                     }
@@ -173,17 +169,17 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                 }
                 if (prevAvg > 0)
                 {
-                    var val = (int)((prevAvg + curentInt) / 2);
+                    var val = (prevAvg + value) / 2;
                     res.Add("AVG", val);
                 }
                 else
-                    res.Add("AVG", curentInt);
+                    res.Add("AVG", value);
             });
             res.Id = new IDField("Name", group);
-            res.Add("Value", curentInt);
+            res.Add("Value", value);
             var now = DateTime.Now;
             res.Add("ValueDate", now);
-            res.Add("MaxValue", curentIntMax);
+            res.Add("MaxValue", maxValue);
             res.Add("MaxValueDate", now);
             res.Add("AVG", 0);
             return res;
@@ -265,7 +261,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                     if(prevAvg == 0)
                         val = lastValue;
                     else
-                        val = (int)((prevAvg + lastValue) / 2);
+                        val = (prevAvg + lastValue) / 2;
                     res.Add("AVG", val);
 
                     if (!changeWeek)
@@ -273,7 +269,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                         if (prevWeekAvg == 0)
                             val = lastValue;
                         else
-                            val = (int)((prevWeekAvg + lastValue) / 2);
+                            val = (prevWeekAvg + lastValue) / 2;
                         res.Add("WeekAVGValue", val);
 
                         res.Remove("WeekValueDateTime");
@@ -283,7 +279,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                         if (prevMonthAvg == 0)
                             val = lastValue;
                         else
-                            val = (int)((prevMonthAvg + lastValue) / 2);
+                            val = (prevMonthAvg + lastValue) / 2;
                         res.Add("MonthAVGValue", val);
 
                         res.Remove("MonthValueDateTime");
