@@ -255,16 +255,15 @@ namespace Alnotor.Infrastructure.Statistics.Processor
             {
                 if (evnt == null)
                     continue;
-                if (evnt is IAggregateEvent)
+                if (evnt is IAggregateEvent asAggr)
                 {
-                    var asAggr = evnt as IAggregateEvent;
                     if (!string.IsNullOrEmpty(asAggr.Name))
                     {
                         if (aggregateEvent.ContainsKey(asAggr.Name))
                         {
                             try
                             {
-                                var res = aggregateEvent[asAggr.Name].Aggregate((IAggregateEvent) evnt);
+                                var res = aggregateEvent[asAggr.Name].Aggregate(asAggr);
                                 if (res == null)
                                 {
                                     aggregateEvent.Remove(asAggr.Name);
@@ -280,7 +279,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                         }
                         else
                         {
-                            aggregateEvent.Add(asAggr.Name, (IAggregateEvent) evnt);
+                            aggregateEvent.Add(asAggr.Name, asAggr);
                         }
                         continue;
                     }

@@ -35,9 +35,9 @@ namespace Alnotor.Infrastructure.Statistics.Storage
 
         public override bool Equals(object obj)
         {
-            if (obj is IDField && ((IDField)obj).FieldName == FieldName)
+            if (obj is IDField other && other.FieldName == FieldName)
             {
-                if (this.Value == null && ((IDField)obj).Value == null || (this.Value != null && this.Value.Equals(((IDField)obj).Value)))
+                if (this.Value == null && other.Value == null || (this.Value != null && this.Value.Equals(other.Value)))
                     return true;
             }
             return base.Equals(obj);

@@ -12,7 +12,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
         public InMemoryStatisticStorage()
         {
             
-            Data = new Dictionary<string, InMemoryStatisticStorage.InMemoryTable>();
+            Data = new Dictionary<string, InMemoryTable>();
         }
 
         public Dictionary<string, InMemoryTable> Data
@@ -60,7 +60,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
             newData.Replace = data.Replace;
             foreach (var field in data.Fields)
             {
-                ((Dictionary<string, object>)newData.Fields).Add(field.Key, field.Value);
+                newData.Add(field.Key, field.Value);
             }
             data.Id = ((InMemoryTable)table).AddData(newData, exist);
         }

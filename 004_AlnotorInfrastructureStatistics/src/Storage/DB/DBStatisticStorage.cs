@@ -71,11 +71,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
                         exists = true;
                     }
 
-                    if (found != null && data is IAggregateData)
+                    if (found != null && data is IAggregateData aggregateData)
                     {
                         try
                         {
-                            found = ((IAggregateData) data).Aggregate(found);
+                            found = aggregateData.Aggregate(found);
                             found.Id = id;
                             found.Replace = true;
                             table.Add(found, true);

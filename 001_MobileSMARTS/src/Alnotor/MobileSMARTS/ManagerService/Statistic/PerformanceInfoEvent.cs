@@ -10,10 +10,6 @@ namespace Alnotor.MobileSMARTS.ManagerService.Statistic
 {
     public class PerformanceInfoEvent : IAggregateEvent
     {
-        static PerformanceInfoEvent()
-        {
-        }
-
         public static DateTime StartTime;
         static int startCount;
 
@@ -77,7 +73,7 @@ namespace Alnotor.MobileSMARTS.ManagerService.Statistic
 
         public static double ConvertBytesToMegabytes(long bytes)
         {
-            return Math.Round((double) (bytes/1024f/1024f), 2);
+            return Math.Round(bytes/1024f/1024f, 2);
         }
 
         public static void Send()
