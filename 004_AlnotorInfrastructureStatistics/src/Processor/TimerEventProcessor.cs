@@ -105,7 +105,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                         {
                             _collector.MaxCapacity = _regulator.GetMaxCapacity();
                         }
-                        _timerStarted = _timer.Change(interval, -1);
+                        _timerStarted = _timer.Change(interval, Timeout.Infinite);
                     }
                 }
             }
@@ -122,7 +122,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
         {
             lock (_lockObject)
             {
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 _timerStarted = false;
             }
         }

@@ -6,17 +6,17 @@ namespace System.Threading
     {
         public static Timer GetTimer(TimerCallback timerCallback, int dueTime)
         {
-            return new Timer(timerCallback, null, dueTime, -1);
+            return new Timer(timerCallback, null, dueTime, Timeout.Infinite);
         }
 
         public static void Set(this Timer timer, int dueTime)
         {
-            timer.Change(dueTime, -1);
+            timer.Change(dueTime, Timeout.Infinite);
         }
 
         public static void Stop(this Timer timer)
         {
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
     }
 }
