@@ -10,37 +10,37 @@ namespace Alnotor.Core
 
         internal Buffer(IEnumerable<TElement> source)
         {
-            TElement[] array = null;
-            int num = 0;
+            TElement[] items = null;
+            int count = 0;
             if (source is ICollection<TElement> collection)
             {
-                num = collection.Count;
-                if (num > 0)
+                count = collection.Count;
+                if (count > 0)
                 {
-                    array = new TElement[num];
-                    collection.CopyTo(array, 0);
+                    items = new TElement[count];
+                    collection.CopyTo(items, 0);
                 }
             }
             else
             {
                 foreach (TElement item in source)
                 {
-                    if (array == null)
+                    if (items == null)
                     {
-                        array = new TElement[4];
+                        items = new TElement[4];
                     }
-                    else if (array.Length == num)
+                    else if (items.Length == count)
                     {
-                        TElement[] array2 = new TElement[checked(num * 2)];
-                        Array.Copy(array, 0, array2, 0, num);
-                        array = array2;
+                        TElement[] grown = new TElement[checked(count * 2)];
+                        Array.Copy(items, 0, grown, 0, count);
+                        items = grown;
                     }
-                    array[num] = item;
-                    num++;
+                    items[count] = item;
+                    count++;
                 }
             }
-            Items = array;
-            Count = num;
+            Items = items;
+            Count = count;
         }
 
         internal TElement[] ToArray()
