@@ -65,11 +65,11 @@ namespace Alnotor.Infrastructure.Statistics.Sender
             var stream = storage.GetStreamToSend();
             if (stream == null)
                 return false;
+            using (stream)
             try
             {
                 var myWebRequest = (HttpWebRequest) WebRequest.Create(_url);
                 myWebRequest.Method = "POST";
-                using (stream)
                 using (var resultStream = myWebRequest.GetRequestStream())
                 using (var zip = new GZipStream(resultStream, CompressionMode.Compress, true))
                 {
@@ -89,7 +89,6 @@ namespace Alnotor.Infrastructure.Statistics.Sender
             }
             catch (Exception)
             {
-                stream.Dispose();
                 return false;
             }
             return true;
